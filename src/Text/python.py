@@ -1,0 +1,5 @@
+def greet(name):
+    return "Hello, " + name
+
+for name in ["World", "Python"]:
+    print(greet(name))
