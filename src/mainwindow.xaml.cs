@@ -553,7 +553,7 @@ namespace SyntaxEditor_WPF
                             CS.ParameterSyntax parameter = (CS.ParameterSyntax)child;
 
                             string mods = string.Empty;
-                            string type = parameter.Type.GetText().ToString();
+                            string type = parameter.Type.ToString();
 
                             string par = JoinWithSpace(new string[] { mods, type, GetNodeName(child) });
                             res = res != string.Empty ? (res + ", " + par) : (par);
