@@ -1227,6 +1227,10 @@ namespace SyntaxEditor_WPF
             if (parser != null)
             {
                 IList<ISyntaxError> errors = new List<ISyntaxError>();
+                SemanticModel model;
+                SyntaxTree tree;
+                if (GetModel(((RoslynParser)parser).Repository.Document, out model, out tree))
+                    GetErrorList(ref errors, tree.GetRoot());
 
                 TextEditor edit = GetActiveSyntaxEdit();
                 if (edit != null)
@@ -1600,6 +1604,11 @@ namespace SyntaxEditor_WPF
 
         private void GetErrorList(ref IList<ISyntaxError> list, SyntaxNode root)
         {
+            foreach (Diagnostic diagnostic in root.GetDiagnostics())
+            {
+                Microsoft.CodeAnalysis.Text.LinePosition start = diagnostic.Location.GetLineSpan().StartLinePosition;
+                list.Add(new SyntaxError(new System.Drawing.Point(start.Character, start.Line), diagnostic.GetMessage()));
+            }
         }
 
         private bool GetModel(Document document, out SemanticModel model, out SyntaxTree tree)
