@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Input;
 using System.Windows.Threading;
@@ -765,6 +766,8 @@ namespace SyntaxEditor_WPF
         private OpenFileDialog openFileDialog = new OpenFileDialog() { Multiselect = false};
         private SampleExplorer explorer;
         private SyntaxSettings globalSettings;
+        // Printer and page choices made in Page Setup, used by Print and Print Preview
+        private PrintDialog printDialog = new PrintDialog();
 
         // References list
         private IList<SyntaxNode> references;
@@ -2011,18 +2014,45 @@ namespace SyntaxEditor_WPF
             }
         }
 
+        /// <summary>
+        /// The editor's text as a flow document of the page size chosen in printDialog, one
+        /// column a page.
+        /// </summary>
+        private FlowDocument CreatePrintDocument(TextEditor edit)
+        {
+            FlowDocument document = new FlowDocument(new Paragraph(new Run(edit.Text)));
+            document.FontFamily = edit.FontFamily;
+            document.FontSize = edit.FontSize;
+            document.PageWidth = printDialog.PrintableAreaWidth;
+            document.PageHeight = printDialog.PrintableAreaHeight;
+            document.ColumnWidth = document.PageWidth;
+            return document;
+        }
+
         private void miPrintPreview_Click(object sender, RoutedEventArgs e)
         {
+            TextEditor edit = GetActiveSyntaxEdit();
+            if (edit != null)
+            {
+                Window preview = new Window();
+                preview.Title = "Print Preview";
+                preview.Owner = this;
+                preview.Content = new FlowDocumentPageViewer() { Document = CreatePrintDocument(edit) };
+                preview.ShowDialog();
+            }
         }
 
         private void miPrint_Click(object sender, RoutedEventArgs e)
         {
-            
+            TextEditor edit = GetActiveSyntaxEdit();
+            if (edit != null && printDialog.ShowDialog() == true)
+                printDialog.PrintDocument(((IDocumentPaginatorSource)CreatePrintDocument(edit)).DocumentPaginator, Convert.ToString(((TabItem)tcEditors.SelectedItem).Header));
         }
 
         private void miPageSetup_Click(object sender, RoutedEventArgs e)
         {
-
+            if (GetActiveSyntaxEdit() != null)
+                printDialog.ShowDialog();
         }
 
         private void miCodeExplorer_Click(object sender, RoutedEventArgs e)
