@@ -1681,6 +1681,12 @@ namespace SyntaxEditor_WPF
             }
         }
 
+        private void tvSyntax_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            // Not on a selection change: the explorer re-selects an item after every reparse.
+            MoveToContext();
+        }
+
         private void EnableContextMenuItem(MenuItem item, TextEditor edit, bool enabled, bool selection)
         {
             switch (item.Name)
