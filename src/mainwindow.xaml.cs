@@ -1401,8 +1401,6 @@ namespace SyntaxEditor_WPF
                     else
                         VbBuildUtils.GetNodeList(ref snodes, root, new AVB.SyntaxKind[] { AVB.SyntaxKind.ClassBlock, AVB.SyntaxKind.StructureBlock });
 
-                    GetNodeList(ref snodes, root, new ACS.SyntaxKind[] { ACS.SyntaxKind.ClassDeclaration, ACS.SyntaxKind.StructDeclaration });
-
                     foreach (SyntaxNode item in snodes)
                     {
                         ComboBoxItemData data = new ComboBoxItemData();
