@@ -1700,11 +1700,11 @@ namespace SyntaxEditor_WPF
                     break;
                 case "cmiCopy":
                     if (selection)
-                        item.IsEnabled = enabled && edit.Selection.CanCut();
+                        item.IsEnabled = enabled && edit.Selection.CanCopy();
                     break;
                 case "cmiPaste":
                     if (selection)
-                        item.IsEnabled = enabled && edit.Selection.CanCut();
+                        item.IsEnabled = enabled && edit.Selection.CanPaste();
                     break;
             }
         }
