@@ -2192,7 +2192,7 @@ namespace SyntaxEditor_WPF
             else
                 if ((e.Options & SearchOptions.InFiles) != 0)
                 {
-                    IterateFiles("C:\\Program Files (x86)\\Example Vendor\\Editor.NET010\\text\\", e.SearchList);
+                    IterateFiles(dir + "Text", e.SearchList);
                 }
             // Request the ISearch
             if (e.Search == null)
