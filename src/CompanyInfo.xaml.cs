@@ -27,8 +27,13 @@ namespace SyntaxEditor_WPF
 
         private void Window_Closing(object sender, CancelEventArgs e)
         {
-            e.Cancel = true;
-            Dispatcher.BeginInvoke(new Action(Hide));
+            // Hidden, not closed, so that the next About click can show it again. At shutdown it
+            // is hidden already and closes.
+            if (IsVisible)
+            {
+                e.Cancel = true;
+                Dispatcher.BeginInvoke(new Action(Hide));
+            }
         }
     }
 }

@@ -105,7 +105,7 @@ namespace QWhale.Syntax.Parsers.Roslyn.CodeCompletion
 {
     public class MemberLookupEventArgs : EventArgs
     {
-        public object Member { get; set; }
+        public object Member { get; internal set; }
         public Type Result { get; set; }
     }
 

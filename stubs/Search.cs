@@ -24,28 +24,28 @@ namespace QWhale.Editor.Wpf
 
     public class InitSearchEventArgs : EventArgs
     {
-        public SearchOptions Options { get; set; }
+        public SearchOptions Options { get; internal set; }
         public IList<string> SearchList { get; } = new List<string>();
         public ISearch Search { get; set; }
     }
 
     public class GetSearchEventArgs : EventArgs
     {
-        public string FileName { get; set; }
+        public string FileName { get; internal set; }
         public ISearch Search { get; set; }
     }
 
     public class TextFoundEventArgs : EventArgs
     {
-        public string FileName { get; set; }
+        public string FileName { get; internal set; }
         public ISearch Search { get; set; }
-        public string Text { get; set; }
-        public SearchOptions Options { get; set; }
-        public Regex Expression { get; set; }
-        public Match Match { get; set; }
-        public Point Position { get; set; }
-        public int Len { get; set; }
-        public bool MultiLine { get; set; }
+        public string Text { get; internal set; }
+        public SearchOptions Options { get; internal set; }
+        public Regex Expression { get; internal set; }
+        public Match Match { get; internal set; }
+        public Point Position { get; internal set; }
+        public int Len { get; internal set; }
+        public bool MultiLine { get; internal set; }
     }
 
     public class SearchManager

@@ -73,9 +73,9 @@ namespace QWhale.Editor.Wpf
         internal event EventHandler TextReplaced;
 
         public string FileName { get; set; } = string.Empty;
-        public bool ReadOnly { get; set; }
-        public bool Overwrite { get; set; }
-        public Point Position { get; set; }
+        public bool ReadOnly { get; }
+        public bool Overwrite { get; internal set; }
+        public Point Position { get; internal set; }
         public BookMarks BookMarks { get; } = new BookMarks();
 
         internal string Text
@@ -96,7 +96,7 @@ namespace QWhale.Editor.Wpf
         public bool Modified
         {
             get { return modified; }
-            set
+            private set
             {
                 if (modified != value)
                 {
