@@ -196,6 +196,18 @@ namespace QWhale.Editor.Wpf
             base.OnPreviewKeyDown(e);
         }
 
+        protected override void OnPreviewMouseWheel(MouseWheelEventArgs e)
+        {
+            // With Ctrl down the wheel is the program's: the box's scroll viewer would handle it,
+            // so MouseWheel is raised on the editor itself instead.
+            base.OnPreviewMouseWheel(e);
+            if (!e.Handled && (Keyboard.Modifiers & ModifierKeys.Control) != 0)
+            {
+                e.Handled = true;
+                RaiseEvent(new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta) { RoutedEvent = MouseWheelEvent });
+            }
+        }
+
         private void OnSourceStateChanged(object sender, NotifyEventArgs e)
         {
             SourceStateChanged?.Invoke(this, e);
