@@ -146,16 +146,17 @@ namespace SyntaxEditor_WPF
             }
 
             /// <summary>
-            /// The parent is found through the visual tree, not through Items.
+            /// The parent is found through the logical tree, which holds an item from the moment
+            /// it is added to Items, before WPF lays it out.
             /// </summary>
             private TreeViewItem GetParentItem(TreeViewItem item)
             {
-                DependencyObject parent = VisualTreeHelper.GetParent(item);
+                DependencyObject parent = LogicalTreeHelper.GetParent(item);
                 while (parent != null)
                 {
                     if (parent is TreeViewItem)
                         return (TreeViewItem)parent;
-                    parent = VisualTreeHelper.GetParent(parent);
+                    parent = LogicalTreeHelper.GetParent(parent);
                 }
                 return null;
             }
