@@ -1932,6 +1932,7 @@ namespace SyntaxEditor_WPF
             {
                 // Clear bookmarks
                 BookMarkManager.Unregister(edit.Source);
+                editors.Remove(tcEditors.SelectedItem);
             }
 
             tcEditors.Items.Remove(tcEditors.SelectedItem);
