@@ -91,8 +91,8 @@ namespace SyntaxEditor_WPF
                         return parameter.Identifier.Identifier.ValueText;
                     case VB.NamespaceBlockSyntax nameSpace:
                         return BuildUtils.GetDottedName(nameSpace.NamespaceStatement.Name);
-                    case VB.UsingBlockSyntax usingBlock:
-                        return usingBlock.UsingStatement.Variables.Count > 0 ? usingBlock.UsingStatement.Variables[0].Names[0].Identifier.ValueText : string.Empty;
+                    case VB.ImportsStatementSyntax imports:
+                        return imports.ImportsClauses.OfType<VB.SimpleImportsClauseSyntax>().Select(clause => BuildUtils.GetDottedName(clause.Name)).FirstOrDefault() ?? string.Empty;
                     case VB.FieldDeclarationSyntax field:
                         return field.Declarators[0].Names[0].Identifier.ValueText;
                     default:

@@ -367,7 +367,7 @@ namespace SyntaxEditor_WPF
                         Result = true;
                         index = cNameSpaceImage;
                         break;
-                    case AVB.SyntaxKind.UsingBlock:
+                    case AVB.SyntaxKind.ImportsStatement:
                         Result = true;
                         index = cNameSpaceImage;
                         break;
