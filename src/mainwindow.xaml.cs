@@ -1693,7 +1693,7 @@ namespace SyntaxEditor_WPF
                 case "cmiFind":
                 case "cmiReplace":
                 case "cmiGoto":
-                    item.IsEnabled = enabled && edit.Selection.CanCut();
+                    item.IsEnabled = enabled;
                     break;
                 case "cmiCut":
                     if (selection)
