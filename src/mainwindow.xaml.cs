@@ -2010,8 +2010,9 @@ namespace SyntaxEditor_WPF
                         int index = FindLangByExt(fileExt);
                         if (index >= 0)
                         {
-                            Lexer lexer = new Lexer();
-                            if (LangItems[index].SchemeName != string.Empty)
+                            bool isSpecialScheme;
+                            ILexer lexer = GetLexer(index, out isSpecialScheme);
+                            if (!isSpecialScheme && LangItems[index].SchemeName != string.Empty)
                                 lexer.Scheme.LoadFile(LangItems[index].SchemeName);
                             edit.Source.Lexer = lexer;
                         }
