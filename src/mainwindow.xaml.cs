@@ -217,8 +217,8 @@ namespace SyntaxEditor_WPF
 
             /// <summary>
             /// Returns cDotImage when not scoped and cImageDelta otherwise. Callers add it to an
-            /// index and pass index &gt; 2, so every kind except the dot, enum field and namespace
-            /// images is offset by 10; a class, 3, becomes 13.
+            /// index and pass index &gt; cNameSpaceImage, so every kind except the dot, enum field
+            /// and namespace images is offset by 10; a class, 3, becomes 13.
             /// </summary>
             public static int ScopeImageIndex(SyntaxNode node, bool isScopedImage)
             {
@@ -441,7 +441,7 @@ namespace SyntaxEditor_WPF
                     node.Name = name1.Replace(".","");
                     nodes.Add(node);
                     node.Header = name;
-                    index = index + ScopeImageIndex(snode, index > 2);
+                    index = index + ScopeImageIndex(snode, index > cNameSpaceImage);
                     // Tag keeps the SyntaxNode for navigation.
                     node.Tag = snode;
                 }
@@ -1410,7 +1410,7 @@ namespace SyntaxEditor_WPF
                         // Get image index
                         int index = 0;
                         SampleExplorer.IsValidNode(item, out index);
-                        index = index + SampleExplorer.ScopeImageIndex(item, index > 2);
+                        index = index + SampleExplorer.ScopeImageIndex(item, index > SampleExplorer.cNameSpaceImage);
                         data.ImageIndex = index;
                         list.Add(data);
                     }
@@ -1543,7 +1543,7 @@ namespace SyntaxEditor_WPF
                         // Get image index
                         int index = 0;
                         SampleExplorer.IsValidNode(item, out index);
-                        index = index + SampleExplorer.ScopeImageIndex(item, index > 2);
+                        index = index + SampleExplorer.ScopeImageIndex(item, index > SampleExplorer.cNameSpaceImage);
                         data.ImageIndex = index;
                         list.Add(data);
                     }
