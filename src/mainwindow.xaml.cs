@@ -1118,10 +1118,10 @@ namespace SyntaxEditor_WPF
                         // One wheel notch is 120 units. Deltas below that step by one, larger ones
                         // by delta / 120, and the sign is inverted. Delta 120 gives -1 and shrinks
                         // the font by 0.5; Delta -240 gives +2 and grows it by 1.0.
-                        if (delta != 0 && Math.Abs(delta) < 120)
+                        if (delta != 0 && Math.Abs(delta) < Mouse.MouseWheelDeltaForOneLine)
                             delta = -delta / Math.Abs(delta);
                         else
-                            delta = -delta / 120;
+                            delta = -delta / Mouse.MouseWheelDeltaForOneLine;
                     }
                     if (delta != 0)
                     {
