@@ -238,10 +238,9 @@ namespace SyntaxEditor_WPF
             public static bool IsValidNode(SyntaxNode snode, out int index)
             {
                 bool IsCSharp = _IsCSharpNode(snode);
-                // Non-C# nodes are read through RawKind as Visual Basic kinds; the UInt16 cast
-                // matches the width of that enum.
+                // Non-C# nodes are read through RawKind as Visual Basic kinds.
                 bool res = IsCSharp ? SampleExplorer.IsValidNode(snode.Kind(), out index) :
-                        SampleExplorer.IsValidNode((AVB.SyntaxKind)(UInt16)snode.RawKind, out index);
+                        SampleExplorer.IsValidNode((AVB.SyntaxKind)snode.RawKind, out index);
                 return res;
             }
 
@@ -430,12 +429,12 @@ namespace SyntaxEditor_WPF
                 int index = -1;
                 bool IsCSharp = IsCSharpNode(snode);
                 bool IsValid = IsCSharp ? IsValidNode(snode.Kind(), out index)
-                        : IsValidNode((AVB.SyntaxKind)(UInt16)snode.RawKind, out index);
+                        : IsValidNode((AVB.SyntaxKind)snode.RawKind, out index);
                 if (IsValid)
                 {
                     string name1 = IsCSharp ? BuildUtils.GetNodeName(snode) :  VbBuildUtils.GetNodeName(snode);
                     string name = IsCSharp ? snode.Kind().ToString() + " : " + name1 : 
-                        ((AVB.SyntaxKind)(UInt16)snode.RawKind).ToString() + " : " + name1;
+                        ((AVB.SyntaxKind)snode.RawKind).ToString() + " : " + name1;
                     node = new TreeViewItem();
                     // A WPF element Name cannot contain dots, so they are removed.
                     node.Name = name1.Replace(".","");
@@ -463,7 +462,7 @@ namespace SyntaxEditor_WPF
 
                     if (tree != null)
                     {
-                        BuildNode(treeView.Items, (SyntaxNode)tree.GetRoot());
+                        BuildNode(treeView.Items, tree.GetRoot());
                     }
                 }
                 finally { AfterRefresh(saveState); }
@@ -1308,7 +1307,7 @@ namespace SyntaxEditor_WPF
                 return null;
 
             // Get root
-            SyntaxNode root = (SyntaxNode)tree.GetRoot();
+            SyntaxNode root = tree.GetRoot();
 
             // Create position
             int xpos = GetPosFromPosition(edit, position);
@@ -1395,7 +1394,7 @@ namespace SyntaxEditor_WPF
                 SyntaxTree tree;
                 if (GetModel(parser.Repository.Document, out model, out tree))
                 {
-                    SyntaxNode root = (SyntaxNode)tree.GetRoot();
+                    SyntaxNode root = tree.GetRoot();
                     bool IsCSharp = IsCSharpNode(root);
                     if (IsCSharp)
                         BuildUtils.GetNodeList(ref snodes, root, new ACS.SyntaxKind[] { ACS.SyntaxKind.ClassDeclaration, ACS.SyntaxKind.StructDeclaration });
@@ -1459,8 +1458,7 @@ namespace SyntaxEditor_WPF
 
                         string mods = string.Empty;
 
-                        string type = string.Empty;
-                        type = parameter.Type.GetText().ToString();
+                        string type = parameter.Type.GetText().ToString();
 
                         string[] arr = new string[] { mods, type, BuildUtils.GetNodeName(child) };
                         string par = JoinWithSpace(arr);
@@ -1525,7 +1523,7 @@ namespace SyntaxEditor_WPF
                 SyntaxTree tree;
                 if (GetModel(parser.Repository.Document, out model, out tree))
                 {
-                    SyntaxNode root = (SyntaxNode)tree.GetRoot();
+                    SyntaxNode root = tree.GetRoot();
                     bool IsCSharp = IsCSharpNode(root);
                     if(IsCSharp)
                         BuildUtils.GetNodeList(ref snodes, root,
@@ -1668,8 +1666,6 @@ namespace SyntaxEditor_WPF
             {
                 TextEditor edit = GetActiveSyntaxEdit();
                 System.Drawing.Point point = new System.Drawing.Point(-1, -1);
-                Point position = new Point(-1, -1);
-                string path = string.Empty;
 
                 if (edit != null && item.Tag is SyntaxNode)
                 {
