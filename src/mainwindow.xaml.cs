@@ -432,12 +432,12 @@ namespace SyntaxEditor_WPF
                         : IsValidNode((AVB.SyntaxKind)snode.RawKind, out index);
                 if (IsValid)
                 {
-                    string name1 = IsCSharp ? BuildUtils.GetNodeName(snode) :  VbBuildUtils.GetNodeName(snode);
-                    string name = IsCSharp ? snode.Kind().ToString() + " : " + name1 : 
-                        ((AVB.SyntaxKind)snode.RawKind).ToString() + " : " + name1;
+                    string nodeName = IsCSharp ? BuildUtils.GetNodeName(snode) :  VbBuildUtils.GetNodeName(snode);
+                    string name = IsCSharp ? snode.Kind().ToString() + " : " + nodeName : 
+                        ((AVB.SyntaxKind)snode.RawKind).ToString() + " : " + nodeName;
                     node = new TreeViewItem();
                     // A WPF element Name cannot contain dots, so they are removed.
-                    node.Name = name1.Replace(".","");
+                    node.Name = nodeName.Replace(".","");
                     nodes.Add(node);
                     node.Header = name;
                     index = index + ScopeImageIndex(snode, index > cNameSpaceImage);
@@ -1186,9 +1186,9 @@ namespace SyntaxEditor_WPF
         {
             // Selects the tab before the removed one, or the first: removing index 3 selects 2,
             // and removing index 0 selects 0.
-            int xPage = tcEditors.SelectedIndex;
+            int pageIndex = tcEditors.SelectedIndex;
             tcEditors.Items.Remove(tcEditors.SelectedItem);
-            tcEditors.SelectedIndex = Math.Max(xPage - 1, 0);
+            tcEditors.SelectedIndex = Math.Max(pageIndex - 1, 0);
         }
 
         private void UpdatePage(TabItem page, string FileName)
